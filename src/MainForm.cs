@@ -399,10 +399,11 @@ namespace VellaTec
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
         private static extern bool IsDebuggerPresent();
 
-        private void PerformPreflightCheck()
+        private bool PerformPreflightCheck()
         {
             // Anti-Debugger check
-            if (IsDebuggerPresent() || Debugger.IsAttached)
+            bool debuggerFound = IsDebuggerPresent() || Debugger.IsAttached;
+            if (debuggerFound)
             {
                 Log("AVERTIZARE SECURITATE: Debugger detectat activ!", "ALERT");
                 ReportViolation("DEBUGGER_ATTACHED", "IsDebuggerPresent() a returnat TRUE", true);
@@ -413,6 +414,7 @@ namespace VellaTec
             }
 
             Log("Verificare Driver Signature Enforcement: OK (Kernel Protected).", "INFO");
+            return debuggerFound;
         }
 
         /// <summary>
@@ -481,8 +483,8 @@ namespace VellaTec
         // carry separators that the game command line would interpret.
         private static bool IsPlainToken(string value)
         {
-            // A null token is rejected. An empty one passes.
-            if (value == null) return false;
+            // A null or empty token is rejected.
+            if (string.IsNullOrEmpty(value)) return false;
             // A leading '-' would be read by the game as a new command-line option.
             if (value.Length > 0 && value[0] == '-') return false;
             foreach (char c in value)
@@ -502,9 +504,10 @@ namespace VellaTec
 
         /// <summary>
         /// Runs on the UI thread from the timer, so the labels can be updated directly. Any
-        /// exception discards the rest of this pass.
+        /// exception discards the rest of this pass. Returns true when this pass found a cheat
+        /// process or an injected DLL.
         /// </summary>
-        private void PerformProcessAndMemoryScan()
+        private bool PerformProcessAndMemoryScan()
         {
             try
             {
@@ -528,7 +531,7 @@ namespace VellaTec
                             try { process.Kill(); } catch { }
                             // Stops the whole pass at the first hit, so the game-exit check below
                             // is skipped for this tick.
-                            return;
+                            return true;
                         }
                     }
 
@@ -561,7 +564,7 @@ namespace VellaTec
                                         Log("DLL INJECTAT DETECTAT ÎN HL.EXE: " + module.ModuleName, "DANGER");
                                         ReportViolation("DLL_INJECTION_DETECTED", "Modul neautorizat injectat: " + module.FileName, true);
                                         process.Kill();
-                                        return;
+                                        return true;
                                     }
                                 }
                             }
@@ -597,6 +600,7 @@ namespace VellaTec
             {
                 // Silent catch for minor errors
             }
+            return false;
         }
 
         private void HeartbeatTimer_Tick(object sender, EventArgs e)
@@ -681,9 +685,6 @@ namespace VellaTec
                 Process p = Process.Start(psi);
                 if (p != null)
                 {
-                    // Setting the PID here marks the game as monitored before the next scan finds
-                    // it.
-                    monitoredGamePid = p.Id;
                     Log($"CS 1.6 lansat securizat cu succes (PID {p.Id}) și token injectat.", "INFO");
                 }
             }
@@ -697,10 +698,13 @@ namespace VellaTec
         private void ScanNowButton_Click(object sender, EventArgs e)
         {
             Log("Inițiere scanare manuală completă de integritate...", "INFO");
-            PerformPreflightCheck();
-            PerformProcessAndMemoryScan();
-            Log("Scanare manuală finalizată: 0 amenințări găsite. Sistem 100% Curat.", "SUCCESS");
-            MessageBox.Show("Sistemul este 100% Curat și Protejat!\nNiciun cheat sau injector detectat.", "CyriRex Anti-Cheat", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            bool threatFound = PerformPreflightCheck();
+            threatFound |= PerformProcessAndMemoryScan();
+            if (!threatFound)
+            {
+                Log("Scanare manuală finalizată: 0 amenințări găsite. Sistem 100% Curat.", "SUCCESS");
+                MessageBox.Show("Sistemul este 100% Curat și Protejat!\nNiciun cheat sau injector detectat.", "CyriRex Anti-Cheat", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
         }
 
         private void ConnectMixButton_Click(object sender, EventArgs e)
