@@ -486,7 +486,7 @@ namespace VellaTec
             // A null or empty token is rejected.
             if (string.IsNullOrEmpty(value)) return false;
             // A leading '-' would be read by the game as a new command-line option.
-            if (value.Length > 0 && value[0] == '-') return false;
+            if (value[0] == '-') return false;
             foreach (char c in value)
             {
                 // '+' begins a console command and ';' separates commands. Whitespace or quotes
