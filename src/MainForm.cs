@@ -509,9 +509,10 @@ namespace VellaTec
         /// </summary>
         private bool PerformProcessAndMemoryScan()
         {
+            Process[] processes = new Process[0];
             try
             {
-                Process[] processes = Process.GetProcesses();
+                processes = Process.GetProcesses();
                 foreach (Process process in processes)
                 {
                     string pName = process.ProcessName.ToLower();
@@ -519,9 +520,9 @@ namespace VellaTec
                     // Scan blacklisted cheats
                     foreach (string blacked in BLACKLISTED_PROCESSES)
                     {
-                        // Substring match on the lowercased name, so any process whose name
-                        // contains an entry matches (e.g. "ida" matches every name containing it).
-                        if (pName.Contains(blacked))
+                        // The lowercased name must equal an entry, so a name that only contains
+                        // a short entry (e.g. "ida") does not match.
+                        if (pName == blacked)
                         {
                             Log("CHEAT DETECTAT ÎN SISTEM: " + process.ProcessName + " (PID: " + process.Id + ")", "DANGER");
                             ReportViolation("CHEAT_PROCESS_DETECTED", "Proces interzis detectat: " + process.ProcessName, true);
@@ -557,8 +558,7 @@ namespace VellaTec
                                 string modName = module.ModuleName.ToLower();
                                 foreach (string blackMod in BLACKLISTED_MODULES)
                                 {
-                                    // Module names must match exactly, unlike the substring match
-                                    // used for process names.
+                                    // Module names must match exactly, like process names.
                                     if (modName == blackMod)
                                     {
                                         Log("DLL INJECTAT DETECTAT ÎN HL.EXE: " + module.ModuleName, "DANGER");
@@ -599,6 +599,11 @@ namespace VellaTec
             catch (Exception)
             {
                 // Silent catch for minor errors
+            }
+            finally
+            {
+                // Releases the handles that this pass opened.
+                foreach (Process process in processes) process.Dispose();
             }
             return false;
         }
@@ -648,8 +653,12 @@ namespace VellaTec
             });
 
             // Shown on the calling thread after the report is queued. The dialog does not wait for
-            // the upload.
+            // the upload. The scan timer is paused while it is open, so a process that is still
+            // running is not reported again before the user answers.
+            bool scanning = scanTimer.Enabled;
+            scanTimer.Stop();
             MessageBox.Show("VIOLARE DE SECURITATE DETECTATĂ!\n\n" + details + "\n\nContul a fost raportat către CyriRex.ro Security Engine.", "CyriRex Anti-Cheat Alert", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            scanTimer.Enabled = scanning;
         }
 
         private void LaunchCsButton_Click(object sender, EventArgs e)

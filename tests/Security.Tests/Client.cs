@@ -26,7 +26,7 @@ namespace Security.Tests
         public readonly List<string> Dialogs = new List<string>();
         public readonly MainForm Form;
         public readonly MasterServer Server;
-        private readonly System.Windows.Forms.Timer dialogCloser = new System.Windows.Forms.Timer { Interval = 200 };
+        public readonly System.Windows.Forms.Timer DialogCloser = new System.Windows.Forms.Timer { Interval = 200 };
 
         public Client(bool withServer = false)
         {
@@ -35,7 +35,7 @@ namespace Security.Tests
                 Server = new MasterServer();
                 Server.Start();
             }
-            dialogCloser.Tick += (s, e) =>
+            DialogCloser.Tick += (s, e) =>
             {
                 foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is MainForm)).ToList())
                 {
@@ -43,7 +43,7 @@ namespace Security.Tests
                     dialog.Close();
                 }
             };
-            dialogCloser.Start();
+            DialogCloser.Start();
             Form = new MainForm(new string[0]);
             Form.Show();
         }
@@ -83,7 +83,7 @@ namespace Security.Tests
         public void Dispose()
         {
             StopTimers();
-            dialogCloser.Stop();
+            DialogCloser.Stop();
             Form.Close();
             Form.Dispose();
             Server?.Stop();
