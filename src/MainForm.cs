@@ -429,7 +429,7 @@ namespace VellaTec
                 string url = serverBaseUrl + "/api/ac/handshake";
                 // Values are spliced into the JSON text without escaping, so username and hwid
                 // must not contain quotes or backslashes.
-                string json = $"{{\"username\":\"{currentUsername}\",\"hwid\":\"{hwid}\",\"steamId\":\"76561190000000000\",\"osVersion\":\"{Environment.OSVersion.ToString()}\"}}";
+                string json = $"{{\"username\":\"{currentUsername}\",\"hwid\":\"{hwid}\",\"steamId\":\"76561190000000000\",\"osVersion\":\"{Environment.OSVersion}\"}}";
 
                 using (WebClient wc = new WebClient())
                 {
